@@ -1,0 +1,257 @@
+using System.Security.Cryptography;
+using System.Text;
+using LordeLio.Core.Diagnostics;
+using LordeLio.Core.Inventory;
+
+namespace LordeLio.GoogleSheets;
+
+/// <summary>Maps the upload form and collected facts into the workbook contract.</summary>
+public static class UploadPayloadBuilder
+{
+    /// <summary>
+    /// The anonymous objects below set the contract shape, so a renamed or moved property changes
+    /// what the workbook receives.
+    /// </summary>
+    public static object Build(
+        InventorySnapshot inventory,
+        IReadOnlyList<DiagnosticItem> diagnostics,
+        UploadOperatorInput input)
+    {
+        var preparedRows = PreparedSheetRowsBuilder.Build(inventory, diagnostics, input);
+        // First throws when a section is missing, so every one of these nine sections must exist
+        // in the snapshot.
+        var identity = Section(inventory, "identity");
+        var firmware = Section(inventory, "firmware");
+        var processor = Section(inventory, "processor");
+        var memory = Section(inventory, "memory");
+        var drives = Section(inventory, "drives");
+        var graphics = Section(inventory, "graphics");
+        var battery = Section(inventory, "battery");
+        var touch = Section(inventory, "touch");
+        var windows = Section(inventory, "windows");
+        // These are null when the check is absent, and the null-conditional uses below then fall
+        // through to "Review".
+        var camera = diagnostics.FirstOrDefault(item => item.Key == "camera");
+        var deviceManager = diagnostics.FirstOrDefault(item => item.Key == "device-manager");
+        var antivirus = diagnostics.FirstOrDefault(item => item.Key == "antivirus");
+        // For example, "Camera: Pass, Antivirus: Warn". No diagnostics gives an empty string.
+        var diagnosticsSummary = string.Join(", ", diagnostics.Select(item => $"{item.Title}: {item.State}"));
+        var amazonIntake = input.EmpId.Equals("AMZN", StringComparison.OrdinalIgnoreCase);
+        // Only "Disk ..." rows that are not serial or status rows become drives. A value
+        // "A|SSD|256" gives name "A", mediaType "SSD" and sizeBytes "256".
+        var disks = drives.Values
+            .Where(
+                value =>
+                    value.Label.StartsWith("Disk ", StringComparison.Ordinal) &&
+                    !value.Label.Contains("serial", StringComparison.OrdinalIgnoreCase) &&
+                    !value.Label.Contains("status", StringComparison.OrdinalIgnoreCase))
+            .Select(value =>
+            {
+                // Empty entries are kept so each field stays at its position. A missing media type
+                // defaults to "Internal" and a missing size to empty.
+                var parts = value.Value.Split('|', StringSplitOptions.TrimEntries);
+                return new
+                {
+                    name = parts.ElementAtOrDefault(0) ?? string.Empty,
+                    mediaType = parts.ElementAtOrDefault(1) ?? "Internal",
+                    sizeBytes = parts.ElementAtOrDefault(2) ?? string.Empty
+                };
+            })
+            .ToArray();
+        var gpus = graphics.Values
+            .Where(value => value.Label == "Primary" || value.Label.StartsWith("Secondary", StringComparison.Ordinal))
+            .Select(value => new
+            {
+                name = value.Value,
+                type = value.Label,
+                technology = "LordeLio vC"
+            })
+            .ToArray();
+        var biosVersion = Value(firmware, "BIOS version");
+        var secureBoot = Value(firmware, "Secure Boot");
+        var batteryHealth = Value(battery, "Overall health");
+        var batteryCharge = Value(battery, "Current charge");
+        // NotApplicable items are left out of every flag derived from this list.
+        var criticalDiagnosticItems = diagnostics
+            .Where(item => item.State != DiagnosticState.NotApplicable)
+            .ToArray();
+        // All is true on an empty list, so the length check makes no applicable checks count as
+        // not present.
+        var controllersPresent = criticalDiagnosticItems.Length > 0 &&
+            criticalDiagnosticItems.All(item => item.State == DiagnosticState.Pass);
+        // A single Warn forces unitPasses and status to "No", overriding what the operator
+        // entered.
+        var hasDriverIssue = criticalDiagnosticItems.Any(item => item.State == DiagnosticState.Warn);
+        // This is false both when the camera check is absent and when it lists no devices.
+        var hasCamera = camera?.Devices is { Count: > 0 };
+        var touchscreenPresent = touch.Values.Count > 0;
+        // The same collection time, employee id, project id and serial always give the same id.
+        // This uses the operator's project id even when the session project is replaced.
+        var reportId = CreateReportId(
+            inventory,
+            input,
+            Value(identity, "Serial number"));
+        var manufacturer = Value(identity, "Manufacturer");
+        var modelEvidence = Value(identity, "Model");
+        var modelOnlyValue = HardwareFormatting.NormalizeComputerModelOnly(manufacturer, modelEvidence);
+        // This is normalised the same way as inside CreateReportId, so empId and the report id
+        // agree.
+        var tagEmployeeId = input.EmpId.Trim().ToUpperInvariant();
+        // Any other duplicateAction value, including empty, disables writeExecution.
+        var writeExecution = input.DuplicateAction is "append" or "overwrite";
+        // Any Pending or Running item keeps this "No".
+        var checksCompleted = criticalDiagnosticItems.Length > 0 &&
+            criticalDiagnosticItems.All(item => item.State != DiagnosticState.Pending && item.State != DiagnosticState.Running);
+        return new
+        {
+            sourceUploadKind = "upload",
+            contractVersion = "lordelio.vc.sheet-row.v1",
+            preparedRows,
+            reportId,
+            clientTimestamp = inventory.CollectedAt.ToString("O"),
+            empId = tagEmployeeId,
+            session = new
+            {
+                tagEmployeeId,
+                projectId = amazonIntake ? "Incoming Amazon Returns" : input.ProjectId,
+                duplicateAction = input.DuplicateAction,
+                writeExecution
+            },
+            device = new
+            {
+                uid = input.AssetTag,
+                serialNumber = Value(identity, "Serial number"),
+                identityEvidence = Value(identity, "Serial number"),
+                manufacturer,
+                modelOnly = modelOnlyValue,
+                productFamily = Value(identity, "Family"),
+                productSku = Value(identity, "System SKU"),
+                chassisType = Value(identity, "Type")
+            },
+            firmware = new
+            {
+                biosVersion,
+                secureBoot = secureBoot.Equals("Enabled", StringComparison.OrdinalIgnoreCase)
+            },
+            processors = new[]
+            {
+                new
+                {
+                    model = Value(processor, "Model"),
+                    cores = 0
+                }
+            },
+            memory = new
+            {
+                total = Value(memory, "Installed")
+            },
+            drives = disks,
+            gpus,
+            battery = new
+            {
+                present = battery.Values.Count > 0,
+                health = batteryHealth,
+                charge = batteryCharge,
+                summary = $"Health {batteryHealth} | Current {batteryCharge}"
+            },
+            touch = new
+            {
+                present = touchscreenPresent,
+                devices = touchscreenPresent
+                    ? touch.Values.Select(value => new { name = value.Value, source = "LordeLio vC" }).ToArray()
+                    : []
+            },
+            cameras = hasCamera
+                ? camera!.Devices.Select(name => new { name, source = "LordeLio vC" }).ToArray()
+                : [],
+            windows = new
+            {
+                edition = Value(windows, "Edition"),
+                version = Value(windows, "Edition"),
+                build = Value(windows, "Build"),
+                buildNumber = Value(windows, "Build"),
+                fullBuild = Value(windows, "Build")
+            },
+            upload = new
+            {
+                empId = tagEmployeeId,
+                techName = input.TechName,
+                writeExecution,
+                duplicateAction = input.DuplicateAction,
+                row = new
+                {
+                    identity = new
+                    {
+                        techName = input.TechName,
+                        assetTag = input.AssetTag,
+                        sent = input.Sent,
+                        trackingNumber = input.TrackingNumber,
+                        location = input.Location,
+                        palletNumber = input.PalletNumber,
+                        fsnCode = input.FsnCode,
+                        asinCode = input.AsinCode,
+                        description = input.Description,
+                        issue = input.Issue,
+                        workingOnIt = input.WorkingOnIt,
+                        comments = input.Comments,
+                        unitPasses = hasDriverIssue ? "No" : input.UnitPasses
+                    },
+                    intake = new
+                    {
+                        assetTag = input.AssetTag,
+                        status = hasDriverIssue ? "No" : controllersPresent ? "Yes" : "Review",
+                        wifiNetworkAdaptersDetected = antivirus?.State == DiagnosticState.Warn ? "No" : antivirus?.State == DiagnosticState.Pass ? "Yes" : "Review",
+                        bluetoothDetected = deviceManager?.State == DiagnosticState.Warn ? "No" : deviceManager?.State == DiagnosticState.Pass ? "Yes" : "Review",
+                        checksCompleted = checksCompleted ? "Yes" : "No",
+                        cameraLaunchReviewed = hasCamera ? "Yes" : "No",
+                        touchscreenDetected = touchscreenPresent ? "Yes" : "No",
+                        speakerLanguageOptions = "US English",
+                        soundCardPresent = secureBoot.Equals("Enabled", StringComparison.OrdinalIgnoreCase) ? "Yes" : "No",
+                        audioDevicesDetected = hasDriverIssue ? "No" : controllersPresent ? "Yes" : string.Empty,
+                        techNotes = string.Join(" ", new[]
+                        {
+                            input.Comments.Trim(),
+                            $"LordeLio vC upload. Checks: {diagnosticsSummary}"
+                        }.Where(value => value.Length > 0))
+                    }
+                }
+            },
+            warnings = Array.Empty<string>()
+        };
+    }
+
+    /// <summary>
+    /// This throws InvalidOperationException when the key is absent rather than returning an empty
+    /// section.
+    /// </summary>
+    private static InventorySection Section(InventorySnapshot snapshot, string key) =>
+        snapshot.Sections.First(section => section.Key == key);
+
+    private static string Value(InventorySection section, string label)
+    {
+        // A missing label and "Not reported", in any case, both become empty, so downstream code
+        // sees one marker for no data.
+        var value = section.Values.FirstOrDefault(item => item.Label == label)?.Value ?? string.Empty;
+        return value.Equals("Not reported", StringComparison.OrdinalIgnoreCase) ? string.Empty : value;
+    }
+
+    private static string CreateReportId(
+        InventorySnapshot inventory,
+        UploadOperatorInput input,
+        string serialNumber)
+    {
+        // The field order, separator and the "O" round-trip format are part of the id. Changing
+        // any of them changes every id.
+        var material = string.Join(
+            '|',
+            "lordelio-vc",
+            inventory.CollectedAt.ToString("O"),
+            input.EmpId.Trim().ToUpperInvariant(),
+            input.ProjectId.Trim(),
+            serialNumber.Trim());
+        var digest = SHA256.HashData(Encoding.UTF8.GetBytes(material));
+        // SHA-256 gives 32 bytes, which is 64 lowercase hex characters, so ids are 69 characters
+        // with the prefix.
+        return "ttvc-" + Convert.ToHexString(digest).ToLowerInvariant();
+    }
+}
