@@ -90,7 +90,7 @@ public static partial class CanonicalInventoryBuilder
         Put(result, "system_uuid", context.SystemUuid);
         result["confirm_duplicate_match_creation"] = context.ConfirmDuplicateMatchCreation;
 
-        if (context.IntentionalDuplicateRequestId is Guid intentionalDuplicateRequestId)
+        if (context.IntentionalDuplicateRequestId is int intentionalDuplicateRequestId)
         {
             result["intentional_duplicate_request_id"] = intentionalDuplicateRequestId;
         }
@@ -635,8 +635,8 @@ public static partial class CanonicalInventoryBuilder
         // Untested or device-less items leave the key out rather than reporting absence.
         DiagnosticItem? item = diagnostics.FirstOrDefault(value => value.Key == key);
         return item is null
-            || item.State is DiagnosticState.NotTested or DiagnosticState.ManualVisual or
-                DiagnosticState.Unknown or DiagnosticState.NotApplicable
+            || item.State is DiagnosticState.Ready or DiagnosticState.Running or
+                DiagnosticState.NotApplicable
             || item.Devices is not { Count: > 0 }
             ? null
             : new Dictionary<string, object?> { ["state"] = "known", ["present"] = true };

@@ -52,3 +52,12 @@ public sealed record SolderioCommitContext(
     bool ConfirmDuplicateMatchCreation,
     string? Label,
     int? IntentionalDuplicateRequestId = null);
+
+/// <summary>
+/// What units/commit answers: the unit created or updated, and the submission it came from.
+/// </summary>
+public sealed record SolderioCommitResponse(
+    [property: JsonPropertyName("status")] string Status,
+    [property: JsonPropertyName("action")] string Action,
+    [property: JsonPropertyName("unit_id")] int UnitId,
+    [property: JsonPropertyName("submission_id")] string SubmissionId);

@@ -19,6 +19,12 @@ public sealed partial class WindowsDiagnosticService : IDiagnosticService
     /// </summary>
     private static readonly TimeSpan QueryTimeout = TimeSpan.FromSeconds(6);
 
+    /// <summary>
+    /// SMBIOS chassis types of portable systems: portable, laptop, notebook, hand held, docking
+    /// station, sub notebook, expansion chassis, convertible, detachable and tablet style.
+    /// </summary>
+    private static readonly int[] PortableChassisTypes = [8, 9, 10, 11, 12, 14, 18, 21, 30, 31, 32];
+
     public async Task<DiagnosticSnapshot> CheckAsync(
         CancellationToken cancellationToken = default)
     {
@@ -71,7 +77,7 @@ public sealed partial class WindowsDiagnosticService : IDiagnosticService
         List<string> deviceProblems = await pnpTask.ConfigureAwait(false);
         List<string> antivirus = await antivirusTask.ConfigureAwait(false);
         // Only a Defender entry can be scanned from here. Any other registered product leaves the
-        // check Failed.
+        // check at Fail.
         bool defenderDetected = antivirus.Any(IsDefenderName);
 
         var items = new List<DiagnosticItem>
@@ -85,8 +91,8 @@ public sealed partial class WindowsDiagnosticService : IDiagnosticService
             "device-manager",
             "Device Manager",
             deviceProblems.Count == 0
-                ? DiagnosticState.Passed
-                : DiagnosticState.Failed,
+                ? DiagnosticState.Pass
+                : DiagnosticState.Fail,
             deviceProblems.Count == 0
                 ? "No device problems reported."
                 : "One or more devices require review.",
@@ -96,8 +102,8 @@ public sealed partial class WindowsDiagnosticService : IDiagnosticService
             "sound",
             "Speakers",
             audioOutputs.Count > 0
-                ? DiagnosticState.NeedsTest
-                : DiagnosticState.Failed,
+                ? DiagnosticState.Ready
+                : DiagnosticState.Fail,
             audioOutputs.Count > 0
                 ? "Audio output detected. Run the full-range stereo speaker test."
                 : "No audio output was detected.",
@@ -117,7 +123,7 @@ public sealed partial class WindowsDiagnosticService : IDiagnosticService
             "fingerprint",
             "Fingerprint Reader",
             fingerprints.Count > 0
-                ? DiagnosticState.Passed
+                ? DiagnosticState.Pass
                 : DiagnosticState.NotApplicable,
             fingerprints.Count > 0
                 ? "Fingerprint reader detected and reported healthy."
@@ -128,7 +134,7 @@ public sealed partial class WindowsDiagnosticService : IDiagnosticService
         items.Add(new DiagnosticItem(
             "antivirus",
             "Threat Protection",
-            defenderDetected ? DiagnosticState.NeedsTest : DiagnosticState.Failed,
+            defenderDetected ? DiagnosticState.Ready : DiagnosticState.Fail,
             defenderDetected
                 ? "Windows Defender detected. Run Quick Scan to complete this check."
                 : antivirus.Count > 0
@@ -139,10 +145,19 @@ public sealed partial class WindowsDiagnosticService : IDiagnosticService
         return new DiagnosticSnapshot(DateTimeOffset.Now, isLaptop, items);
     }
 
+    /// <summary>
+    /// True when any ChassisTypes entry of Win32_SystemEnclosure is a portable type.
+    /// </summary>
+    internal static bool IsLaptop()
+        => Query("SELECT ChassisTypes FROM Win32_SystemEnclosure")
+            .Any(row => row.TryGetValue("ChassisTypes", out object? value) && value is Array types &&
+                types.Cast<object?>().Any(type =>
+                    PortableChassisTypes.Contains(Convert.ToInt32(type, CultureInfo.InvariantCulture))));
+
     public async Task<DiagnosticItem> CheckActivationAsync(
         CancellationToken cancellationToken = default)
     {
-        // Every error here, including a timeout or cancellation, becomes a Failed item, so
+        // Every error here, including a timeout or cancellation, becomes a Fail item, so
         // activation never faults CheckAsync.
         try
         {
@@ -160,8 +175,8 @@ public sealed partial class WindowsDiagnosticService : IDiagnosticService
                     "activation",
                     "Windows Activation",
                     activated
-                        ? DiagnosticState.Passed
-                        : DiagnosticState.Failed,
+                        ? DiagnosticState.Pass
+                        : DiagnosticState.Fail,
                     activated
                         ? "Windows is activated."
                         : "Windows is not activated or its status could not be confirmed.");
@@ -172,7 +187,7 @@ public sealed partial class WindowsDiagnosticService : IDiagnosticService
             return new DiagnosticItem(
                 "activation",
                 "Windows Activation",
-                DiagnosticState.Failed,
+                DiagnosticState.Fail,
                 "Activation status could not be read.");
         }
     }
@@ -186,7 +201,7 @@ public sealed partial class WindowsDiagnosticService : IDiagnosticService
             return new DiagnosticItem(
                 "antivirus",
                 "Threat Protection",
-                DiagnosticState.Failed,
+                DiagnosticState.Fail,
                 "Microsoft Defender's scan command could not be found.",
                 DetectAntivirus());
         }
@@ -222,7 +237,7 @@ public sealed partial class WindowsDiagnosticService : IDiagnosticService
             return new DiagnosticItem(
                 "antivirus",
                 "Threat Protection",
-                DiagnosticState.Failed,
+                DiagnosticState.Fail,
                 "Defender Quick Scan was cancelled at the Windows approval prompt.",
                 ["Windows Defender"]);
         }
@@ -231,7 +246,7 @@ public sealed partial class WindowsDiagnosticService : IDiagnosticService
             return new DiagnosticItem(
                 "antivirus",
                 "Threat Protection",
-                DiagnosticState.Failed,
+                DiagnosticState.Fail,
                 "Defender Quick Scan was cancelled.",
                 ["Windows Defender"]);
         }
@@ -240,7 +255,7 @@ public sealed partial class WindowsDiagnosticService : IDiagnosticService
             return new DiagnosticItem(
                 "antivirus",
                 "Threat Protection",
-                DiagnosticState.Failed,
+                DiagnosticState.Fail,
                 $"Defender Quick Scan could not start: {error.Message}",
                 ["Windows Defender"]);
         }
@@ -259,7 +274,7 @@ public sealed partial class WindowsDiagnosticService : IDiagnosticService
             return new DiagnosticItem(
                 "antivirus",
                 "Threat Protection",
-                DiagnosticState.Passed,
+                DiagnosticState.Pass,
                 $"Defender Quick Scan completed at {completed}. No unresolved threat requires action.",
                 ["Windows Defender"]);
         }
@@ -284,7 +299,7 @@ public sealed partial class WindowsDiagnosticService : IDiagnosticService
             return new DiagnosticItem(
                 "antivirus",
                 "Threat Protection",
-                DiagnosticState.Failed,
+                DiagnosticState.Fail,
                 $"Defender did not confirm a completed Quick Scan at {completed}. " +
                 "Its scan command returned code 2, but no unresolved threat was reported. " +
                 "Retry the scan or review Windows Security.",
@@ -294,7 +309,7 @@ public sealed partial class WindowsDiagnosticService : IDiagnosticService
         return new DiagnosticItem(
             "antivirus",
             "Threat Protection",
-            DiagnosticState.Failed,
+            DiagnosticState.Fail,
             $"Defender Quick Scan could not be completed (code 0x{exitCode:X8}).",
             ["Windows Defender"]);
     }
@@ -784,11 +799,11 @@ public sealed partial class WindowsDiagnosticService : IDiagnosticService
         bool expected = true)
         => devices.Count > 0
             ? new DiagnosticItem(
-                key, title, DiagnosticState.NeedsTest, detectedText, devices)
+                key, title, DiagnosticState.Ready, detectedText, devices)
             : new DiagnosticItem(
                 key,
                 title,
-                expected ? DiagnosticState.Failed : DiagnosticState.NotApplicable,
+                expected ? DiagnosticState.Fail : DiagnosticState.NotApplicable,
                 missingText,
                 devices);
 
@@ -797,7 +812,7 @@ public sealed partial class WindowsDiagnosticService : IDiagnosticService
             ? InteractiveItem(
                 "keyboard",
                 "Keyboard",
-                DiagnosticState.NeedsTest,
+                DiagnosticState.Ready,
                 "Ready for a native key test.")
             : new DiagnosticItem(
                 "keyboard",

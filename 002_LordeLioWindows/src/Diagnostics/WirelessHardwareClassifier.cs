@@ -52,13 +52,13 @@ internal static class WirelessHardwareClassifier
                 .ToArray();
 
             // Priority is working, then code 22, then code 28, then anything else. One responding
-            // internal controller yields Good even when others on the same machine report errors.
+            // internal controller yields Pass even when others on the same machine report errors.
             if (working.Length > 0)
             {
                 return new DiagnosticItem(
                     "wireless-hardware",
                     "Wireless Hardware",
-                    DiagnosticState.Good,
+                    DiagnosticState.Pass,
                     "An internal Wi-Fi controller is installed and responding normally.",
                     Describe(working));
             }

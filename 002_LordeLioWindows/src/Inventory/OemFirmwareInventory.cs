@@ -15,6 +15,18 @@ internal sealed record FirmwareSetting(
     string PossibleValues = "",
     bool ReadOnly = false);
 
+/// <summary>
+/// Values are the rows the firmware section shows; the rest are the readings they came from.
+/// </summary>
+internal sealed record OemFirmwareSnapshot(
+    IReadOnlyList<InventoryValue> Values,
+    string Oem,
+    string Provider,
+    string PasswordState,
+    string AcPower,
+    bool SecureBootActionSupported,
+    string ActionDetail);
+
 internal static class OemFirmwareInventory
 {
     public static OemFirmwareSnapshot Collect(string manufacturer)
@@ -69,24 +81,24 @@ internal static class OemFirmwareInventory
         var supported = CanDisableSecureBoot(oem, provider, passwordState, acPower);
         var actionDetail = SecureBootActionDetail(oem, provider, passwordState, acPower, supported);
         // Good requires "available" without "not available", so the Dell fallback "…not available"
-        // stays Neutral.
+        // stays Normal.
         var values = new List<InventoryValue>
         {
             Value("OEM firmware interface", provider,
                 provider.Contains("available", StringComparison.OrdinalIgnoreCase) &&
                     !provider.Contains("not available", StringComparison.OrdinalIgnoreCase)
-                    ? InventoryValueState.Good : InventoryValueState.Neutral),
+                    ? InventoryValueState.Good : InventoryValueState.Normal),
             Value("BIOS admin password", passwordState,
-                passwordState == "Set" ? InventoryValueState.Warning : InventoryValueState.Neutral),
+                passwordState == "Set" ? InventoryValueState.Warning : InventoryValueState.Normal),
             Value("Absolute / Computrace",
                 absolute is null ? "Unknown / not exposed" : $"{absolute.Name}: {absolute.Value}"),
             Value("TPM", TpmState()),
             Value("Virtualization", VirtualizationState()),
-            Value("AC power", acPower, acPower == "No" ? InventoryValueState.Warning : InventoryValueState.Neutral),
+            Value("AC power", acPower, acPower == "No" ? InventoryValueState.Warning : InventoryValueState.Normal),
             Value("Readable OEM settings", settings.Count.ToString(CultureInfo.InvariantCulture)),
             Value("Secure Boot action",
                 supported ? "Available with confirmation" : "Unavailable",
-                supported ? InventoryValueState.Good : InventoryValueState.Neutral),
+                supported ? InventoryValueState.Good : InventoryValueState.Normal),
             Value("Action detail", actionDetail)
         };
 
@@ -394,6 +406,6 @@ internal static class OemFirmwareInventory
     /// Blank values are shown as "Not reported" rather than left empty.
     /// </summary>
     private static InventoryValue Value(
-        string label, string value, InventoryValueState state = InventoryValueState.Neutral) =>
+        string label, string value, InventoryValueState state = InventoryValueState.Normal) =>
         new(label, string.IsNullOrWhiteSpace(value) ? "Not reported" : value, state);
 }

@@ -2,13 +2,6 @@ using System.Collections.Generic;
 
 namespace LordeLio.Core.Inventory;
 
-public enum InventoryValueState
-{
-    Normal,
-    Warning,
-    Missing
-}
-
 public sealed record InventoryValue(
     string Label,
     string Value,

@@ -7,5 +7,6 @@ public enum InventoryValueState
     /// </summary>
     Normal,
     Good,
-    Warning
+    Warning,
+    Missing
 }

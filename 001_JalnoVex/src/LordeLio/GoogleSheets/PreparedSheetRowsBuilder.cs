@@ -51,15 +51,15 @@ public static partial class PreparedSheetRowsBuilder
         DiagnosticItem? antivirus = diagnostics.FirstOrDefault(item => item.Key == "antivirus");
         // A missing camera check compares null with 0, which is false, so the sheet shows "No".
         bool physicalWebcam = webcam?.Devices.Count > 0;
-        // NotImplemented checks are left out of every verdict below, though the comments text
+        // NotApplicable checks are left out of every verdict below, though the comments text
         // still lists them.
         DiagnosticItem[] considered = diagnostics
-            .Where(item => item.State is not DiagnosticState.NotImplemented)
+            .Where(item => item.State is not DiagnosticState.NotApplicable)
             .ToArray();
         // An empty list counts as neither completed nor passing. In that case Unit Passes is blank
         // and Diagnostic Check is "No".
         bool allTestsCompleted = considered.Length > 0 && considered.All(item =>
-            item.State is not (DiagnosticState.Pending or DiagnosticState.Running));
+            item.State is not (DiagnosticState.Ready or DiagnosticState.Running));
         bool noFailures = considered.Length > 0 && considered.All(item => item.State is DiagnosticState.Pass);
         bool hasFail = considered.Any(item => item.State is DiagnosticState.Fail);
         string unitPasses = hasFail ? "No" : noFailures ? "Yes" : string.Empty;

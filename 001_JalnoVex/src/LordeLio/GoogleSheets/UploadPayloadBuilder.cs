@@ -34,7 +34,7 @@ public static class UploadPayloadBuilder
         var camera = diagnostics.FirstOrDefault(item => item.Key == "camera");
         var deviceManager = diagnostics.FirstOrDefault(item => item.Key == "device-manager");
         var antivirus = diagnostics.FirstOrDefault(item => item.Key == "antivirus");
-        // For example, "Camera: Pass, Antivirus: Warn". No diagnostics gives an empty string.
+        // For example, "Camera: Pass, Antivirus: Warning". No diagnostics gives an empty string.
         var diagnosticsSummary = string.Join(", ", diagnostics.Select(item => $"{item.Title}: {item.State}"));
         var amazonIntake = input.EmpId.Equals("AMZN", StringComparison.OrdinalIgnoreCase);
         // Only "Disk ..." rows that are not serial or status rows become drives. A value
@@ -79,9 +79,9 @@ public static class UploadPayloadBuilder
         // not present.
         var controllersPresent = criticalDiagnosticItems.Length > 0 &&
             criticalDiagnosticItems.All(item => item.State == DiagnosticState.Pass);
-        // A single Warn forces unitPasses and status to "No", overriding what the operator
+        // A single Warning forces unitPasses and status to "No", overriding what the operator
         // entered.
-        var hasDriverIssue = criticalDiagnosticItems.Any(item => item.State == DiagnosticState.Warn);
+        var hasDriverIssue = criticalDiagnosticItems.Any(item => item.State == DiagnosticState.Warning);
         // This is false both when the camera check is absent and when it lists no devices.
         var hasCamera = camera?.Devices is { Count: > 0 };
         var touchscreenPresent = touch.Values.Count > 0;
@@ -99,9 +99,9 @@ public static class UploadPayloadBuilder
         var tagEmployeeId = input.EmpId.Trim().ToUpperInvariant();
         // Any other duplicateAction value, including empty, disables writeExecution.
         var writeExecution = input.DuplicateAction is "append" or "overwrite";
-        // Any Pending or Running item keeps this "No".
+        // Any Ready or Running item keeps this "No".
         var checksCompleted = criticalDiagnosticItems.Length > 0 &&
-            criticalDiagnosticItems.All(item => item.State != DiagnosticState.Pending && item.State != DiagnosticState.Running);
+            criticalDiagnosticItems.All(item => item.State != DiagnosticState.Ready && item.State != DiagnosticState.Running);
         return new
         {
             sourceUploadKind = "upload",
@@ -200,8 +200,8 @@ public static class UploadPayloadBuilder
                     {
                         assetTag = input.AssetTag,
                         status = hasDriverIssue ? "No" : controllersPresent ? "Yes" : "Review",
-                        wifiNetworkAdaptersDetected = antivirus?.State == DiagnosticState.Warn ? "No" : antivirus?.State == DiagnosticState.Pass ? "Yes" : "Review",
-                        bluetoothDetected = deviceManager?.State == DiagnosticState.Warn ? "No" : deviceManager?.State == DiagnosticState.Pass ? "Yes" : "Review",
+                        wifiNetworkAdaptersDetected = antivirus?.State == DiagnosticState.Warning ? "No" : antivirus?.State == DiagnosticState.Pass ? "Yes" : "Review",
+                        bluetoothDetected = deviceManager?.State == DiagnosticState.Warning ? "No" : deviceManager?.State == DiagnosticState.Pass ? "Yes" : "Review",
                         checksCompleted = checksCompleted ? "Yes" : "No",
                         cameraLaunchReviewed = hasCamera ? "Yes" : "No",
                         touchscreenDetected = touchscreenPresent ? "Yes" : "No",
