@@ -7,7 +7,10 @@ namespace JalnoVex;
 
 internal sealed class GatewayClient : IDisposable
 {
-    private static readonly Uri Root = new("https://gateway.example/");
+    /// <summary>
+    /// LORDELIO_GATEWAY_URL, when set, points the client at another gateway (such as the stand-in).
+    /// </summary>
+    private static readonly Uri Root = new(Environment.GetEnvironmentVariable("LORDELIO_GATEWAY_URL") ?? "https://gateway.example/");
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
     {
         PropertyNameCaseInsensitive = true
