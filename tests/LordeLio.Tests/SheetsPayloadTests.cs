@@ -52,6 +52,7 @@ public class SheetsPayloadTests
         Assert.Equal("16GB", standard["RAM\n(Current)"]);
         Assert.Equal("512GB", standard["Hard Drive"]);
         Assert.Equal("Laptop", standard["Type"]);
+        Assert.Equal("Absolute Persistence: Disabled", standard["Absolute Status"]);
         Assert.Equal("87.50", standard["Battery Health Percentage"]);
         Assert.Equal("WAN: Qualcomm Snapdragon X7 LTE", rows["els"]["Hardware Remarks"]);
         Assert.Equal("Yes", standard["Unit Passes"]);

@@ -863,7 +863,7 @@ public sealed partial class WindowsDiagnosticService : IDiagnosticService
     /// a case-insensitive dictionary and disposed, so no WMI handles outlive the call. Connection
     /// and query errors propagate to the caller.
     /// </summary>
-    private static List<Dictionary<string, object?>> Query(
+    internal static List<Dictionary<string, object?>> Query(
         string query,
         string managementNamespace = @"root\CIMV2")
     {
@@ -893,7 +893,7 @@ public sealed partial class WindowsDiagnosticService : IDiagnosticService
         return rows;
     }
 
-    private static string Text(IReadOnlyDictionary<string, object?> row, string name)
+    internal static string Text(IReadOnlyDictionary<string, object?> row, string name)
         => row.TryGetValue(name, out object? value)
             ? Convert.ToString(value, CultureInfo.InvariantCulture)?.Trim()
               ?? string.Empty
@@ -903,7 +903,7 @@ public sealed partial class WindowsDiagnosticService : IDiagnosticService
     /// A missing, null or non-numeric value reads as 0. A row without ConfigManagerErrorCode
     /// therefore counts as healthy, and a missing LicenseStatus counts as not licensed.
     /// </summary>
-    private static uint UInt32(IReadOnlyDictionary<string, object?> row, string name)
+    internal static uint UInt32(IReadOnlyDictionary<string, object?> row, string name)
         => uint.TryParse(Text(row, name), NumberStyles.Integer,
             CultureInfo.InvariantCulture, out uint value)
             ? value
