@@ -109,7 +109,7 @@ internal sealed class ExportWindow : Window
         inventory.Sections.FirstOrDefault(s => s.Key == section)?.Values
             .FirstOrDefault(v => v.Label.Equals(label, StringComparison.OrdinalIgnoreCase))?.Value ?? "";
 
-    private static StackPanel Section(StackPanel root, string heading)
+    internal static StackPanel Section(StackPanel root, string heading)
     {
         var border = new Border { Background = Brushes.White, CornerRadius = new CornerRadius(12), BorderBrush = Brushes.LightGray, BorderThickness = new Thickness(1), Padding = new Thickness(15), Margin = new Thickness(0, 0, 0, 12) };
         root.Children.Add(border);
@@ -117,7 +117,7 @@ internal sealed class ExportWindow : Window
         panel.Children.Add(new TextBlock { Text = heading, FontSize = 15, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 10), Foreground = Brushes.DarkSlateGray });
         return panel;
     }
-    private static StackPanel FieldControl(string heading, FrameworkElement control)
+    internal static StackPanel FieldControl(string heading, FrameworkElement control)
     {
         var panel = new StackPanel { Margin = new Thickness(0, 0, 13, 10) };
         panel.Children.Add(new TextBlock { Text = heading, FontSize = 10, FontWeight = FontWeights.Bold, Foreground = Brushes.SlateGray, Margin = new Thickness(0, 0, 0, 4) });
@@ -125,7 +125,7 @@ internal sealed class ExportWindow : Window
         if (control is ComboBox combo) { combo.Padding = new Thickness(6); combo.MinHeight = 31; }
         panel.Children.Add(control); return panel;
     }
-    private static Button Button(string label, RoutedEventHandler action)
+    internal static Button Button(string label, RoutedEventHandler action)
     { var b = new Button { Content = label, Padding = new Thickness(12, 8, 12, 8), Background = new SolidColorBrush(Color.FromRgb(224, 245, 246)), BorderBrush = Brushes.LightGray, MinHeight = 35, Margin = new Thickness(0,0,8,8) }; b.Click += action; return b; }
 
     /// <summary>
