@@ -1,5 +1,6 @@
+using System.Text.Json;
 using JalnoVex;
-using LordeLio.Core.Inventory;
+using LordeLio.FennoVex;
 using LordeLio.GoogleSheets;
 
 namespace LordeLio.Tests;
@@ -32,6 +33,38 @@ public class GatewayClientTests(GatewayFixture gateway)
         using var http = new HttpClient { BaseAddress = gateway.Root };
         http.DefaultRequestHeaders.Authorization = new("Bearer", token);
         Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await http.GetAsync("api/v1/units/creation-options")).StatusCode);
+    }
+
+    [Fact]
+    public async Task ExportPreflightThenCommitCreatesAndThenUpdatesTheUnit()
+    {
+        using var client = await SignedInAsync();
+        var serial = $"SN-{Guid.NewGuid():N}";
+        async Task<JsonElement> ResolveAsync()
+        {
+            // The payload ExportWindow.ResolveAsync posts.
+            var payload = (Dictionary<string, object?>)CanonicalInventoryBuilder.Build(Samples.Laptop(), Samples.Checks(), false);
+            payload["lot_id"] = 12; payload["unit_serial_number"] = serial; payload["bios_serial_number"] = serial; payload["unit_category_config_value_id"] = 7;
+            using var response = await client.PostAuthenticatedAsync("api/v1/units/resolve", payload);
+            return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
+        }
+
+        var first = await ResolveAsync();
+        Assert.Equal("NOT_FOUND", first.GetProperty("status").GetString());
+        Assert.True(first.GetProperty("creation_policy").GetProperty("creation_allowed").GetBoolean());
+        var context = new SolderioCommitContext(null, 12, 7, "", serial, serial, "", false, "New unit", null);
+        using (var created = await client.PostAuthenticatedAsync("api/v1/units/commit",
+            CanonicalInventoryBuilder.BuildCommit(Samples.Laptop(), Samples.Checks(), false, context, Guid.NewGuid())))
+        {
+            Assert.True(created.IsSuccessStatusCode);
+        }
+
+        var second = await ResolveAsync();
+        Assert.Equal(1, second.GetProperty("match_count").GetInt32());
+        var unitId = second.GetProperty("unit").GetProperty("unit_id").GetInt32();
+        using var updated = await client.PostAuthenticatedAsync("api/v1/units/commit",
+            CanonicalInventoryBuilder.BuildCommit(Samples.Laptop(), Samples.Checks(), false, context with { UnitId = unitId }, Guid.NewGuid()));
+        Assert.Equal(unitId, JsonDocument.Parse(await updated.Content.ReadAsStringAsync()).RootElement.GetProperty("unit_id").GetInt32());
     }
 
     [Fact]
