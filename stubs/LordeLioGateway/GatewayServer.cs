@@ -189,7 +189,8 @@ internal sealed class Store(JsonObject seed)
             if (commits.TryGetValue(submissionId, out var earlier)) return Results.Json(earlier);
 
             Unit? unit;
-            if (Number(body, "unit_id") is { } unitId)
+            var unitId = Number(body, "unit_id");
+            if (unitId is not null)
             {
                 unit = units.FirstOrDefault(item => item.UnitId == unitId);
                 if (unit is null) return Error(404, "UNIT_NOT_FOUND", $"Unit {unitId} does not exist.");
@@ -208,7 +209,7 @@ internal sealed class Store(JsonObject seed)
             var answer = new JsonObject
             {
                 ["status"] = "COMMITTED",
-                ["action"] = body.ContainsKey("unit_id") ? "UPDATED" : "CREATED",
+                ["action"] = unitId is null ? "CREATED" : "UPDATED",
                 ["unit_id"] = unit.UnitId,
                 ["submission_id"] = submissionId
             };
