@@ -333,8 +333,10 @@ public static partial class CanonicalInventoryBuilder
         }
 
         List<object> adapters = [];
+        // "… video memory" rows are looked up below as an adapter's memory, not taken as adapters.
         foreach (InventoryValue row in section.Values.Where(item =>
-            item.Label == "Primary" || item.Label.StartsWith("Secondary", StringComparison.Ordinal)))
+            (item.Label == "Primary" || item.Label.StartsWith("Secondary", StringComparison.Ordinal)) &&
+            !item.Label.EndsWith(" video memory", StringComparison.Ordinal)))
         {
             string name = Clean(row.Value);
             if (name.Length == 0)

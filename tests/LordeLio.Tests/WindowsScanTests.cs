@@ -46,6 +46,7 @@ public class WindowsScanTests
         Assert.Equal("Not set", Value(snapshot, "firmware", "BIOS admin password"));
         Assert.Equal("Yes", Value(snapshot, "firmware", "AC power"));
         Assert.Equal("Disabled (Read only)", Value(snapshot, "firmware", "BIOS: AbsoluteState"));
+        Assert.Equal("Enabled (Choices: Disabled, Enabled)", Value(snapshot, "firmware", "BIOS: SecureBoot"));
         Assert.Equal("11th Gen Intel Core i5-1145G7 @ 2.60GHz", Value(snapshot, "processor", "Model"));
         var memory = snapshot.Sections.Single(section => section.Key == "memory").Values;
         Assert.Equal(new InventoryValue("Installed", "16 GB", ByteValue: 17179869184), memory[0]);
@@ -67,8 +68,12 @@ public class WindowsScanTests
         var rows = PreparedSheetRowsBuilder.Build(snapshot, checks, new UploadOperatorInput("EMP42", "Project North", "skip"));
         Assert.Equal("AbsoluteState: Disabled", rows["standard"]["Absolute Status"]);
         Assert.Equal("Latitude 5420", rows["project"]["Model"]);
-        UploadPayloadBuilder.Build(snapshot, checks, new UploadOperatorInput("EMP42", "Project North", "skip"));
+        var payload = System.Text.Json.JsonSerializer.SerializeToNode(UploadPayloadBuilder.Build(snapshot, checks, new UploadOperatorInput("EMP42", "Project North", "skip")))!;
+        Assert.Equal("""[{"name":"KXG60ZNV512G KIOXIA","mediaType":"NVMe","sizeBytes":"512110190592"},{"name":"ST1000LM035-1RK172","mediaType":"SATA","sizeBytes":"1000204886016"}]""",
+            payload["drives"]!.ToJsonString());
+        Assert.Equal(["Intel(R) Iris(R) Xe Graphics", "NVIDIA GeForce MX450"], payload["gpus"]!.AsArray().Select(gpu => (string?)gpu!["name"]));
         var canonical = System.Text.Json.JsonSerializer.SerializeToNode(CanonicalInventoryBuilder.Build(snapshot, checks, false))!;
+        Assert.Equal(["1024", "2048"], canonical["graphics"]!["adapters"]!.AsArray().Select(adapter => adapter?["vram_mb"]?.ToJsonString()));
         Assert.Equal(16, (double)canonical["memory"]!["total_gb"]!);
         Assert.Equal("LTE", ((string?)canonical["connectivity"]!["cellular"]!["model"])?[^3..]);
     }

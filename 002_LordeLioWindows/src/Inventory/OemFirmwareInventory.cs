@@ -394,9 +394,12 @@ internal static class OemFirmwareInventory
         IReadOnlyDictionary<string, object?> values,
         params string[] names)
     {
+        // An array of strings, as vendors give the possible values, reads as its items joined
+        // with ", ".
         foreach (var name in names)
         {
-            var value = Convert.ToString(values.GetValueOrDefault(name), CultureInfo.InvariantCulture)?.Trim();
+            var raw = values.GetValueOrDefault(name);
+            var value = (raw is string[] items ? string.Join(", ", items) : Convert.ToString(raw, CultureInfo.InvariantCulture))?.Trim();
             if (!string.IsNullOrWhiteSpace(value)) { return value; }
         }
         return string.Empty;

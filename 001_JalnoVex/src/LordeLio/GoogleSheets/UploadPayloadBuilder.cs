@@ -1,5 +1,7 @@
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using LordeLio.Core.Diagnostics;
 using LordeLio.Core.Inventory;
 
@@ -37,29 +39,29 @@ public static class UploadPayloadBuilder
         // For example, "Camera: Pass, Antivirus: Warning". No diagnostics gives an empty string.
         var diagnosticsSummary = string.Join(", ", diagnostics.Select(item => $"{item.Title}: {item.State}"));
         var amazonIntake = input.EmpId.Equals("AMZN", StringComparison.OrdinalIgnoreCase);
-        // Only "Disk ..." rows that are not serial or status rows become drives. A value
-        // "A|SSD|256" gives name "A", mediaType "SSD" and sizeBytes "256".
+        // Only the "Disk N" rows themselves become drives; their serial, status and media type
+        // rows do not. A value "256 GB|NVMe|A" with ByteValue 256060514304 gives name "A",
+        // mediaType "NVMe" and sizeBytes "256060514304".
         var disks = drives.Values
-            .Where(
-                value =>
-                    value.Label.StartsWith("Disk ", StringComparison.Ordinal) &&
-                    !value.Label.Contains("serial", StringComparison.OrdinalIgnoreCase) &&
-                    !value.Label.Contains("status", StringComparison.OrdinalIgnoreCase))
+            .Where(value => Regex.IsMatch(value.Label, @"^Disk \d+$", RegexOptions.IgnoreCase))
             .Select(value =>
             {
-                // Empty entries are kept so each field stays at its position. A missing media type
-                // defaults to "Internal" and a missing size to empty.
+                // The value reads "size | connection | model". Empty entries are kept so each field
+                // stays at its position. A missing connection defaults to "Internal", and a row
+                // without ByteValue gives an empty size.
                 var parts = value.Value.Split('|', StringSplitOptions.TrimEntries);
                 return new
                 {
-                    name = parts.ElementAtOrDefault(0) ?? string.Empty,
+                    name = parts.ElementAtOrDefault(2) ?? string.Empty,
                     mediaType = parts.ElementAtOrDefault(1) ?? "Internal",
-                    sizeBytes = parts.ElementAtOrDefault(2) ?? string.Empty
+                    sizeBytes = value.ByteValue?.ToString(CultureInfo.InvariantCulture) ?? string.Empty
                 };
             })
             .ToArray();
         var gpus = graphics.Values
-            .Where(value => value.Label == "Primary" || value.Label.StartsWith("Secondary", StringComparison.Ordinal))
+            // "… video memory" rows belong to an adapter and are not adapters themselves.
+            .Where(value => (value.Label == "Primary" || value.Label.StartsWith("Secondary", StringComparison.Ordinal)) &&
+                !value.Label.EndsWith(" video memory", StringComparison.Ordinal))
             .Select(value => new
             {
                 name = value.Value,
