@@ -35,8 +35,22 @@ public class SheetsPayloadTests
             Samples.Laptop(), checks, Input with { UnitPasses = "PASS", EmpId = "AMZN" }))!;
 
         Assert.Equal("No", (string?)payload["upload"]!["row"]!["identity"]!["unitPasses"]);
-        Assert.Equal("No", (string?)payload["upload"]!["row"]!["intake"]!["bluetoothDetected"]);
+        Assert.Equal("No", (string?)payload["upload"]!["row"]!["intake"]!["status"]);
         Assert.Equal("Incoming Amazon Returns", (string?)payload["session"]!["projectId"]);
+    }
+
+    [Fact]
+    public void UploadPayloadReadsWifiAndSoundFromTheirOwnChecks()
+    {
+        var checks = Samples.Checks();
+        checks[5] = checks[5] with { State = DiagnosticState.Ready };
+        checks.Add(new("sound", "Speakers", DiagnosticState.Ready, "Audio output detected.", ["Realtek High Definition Audio"]));
+        checks.Add(new("wireless-hardware", "Wireless Hardware", DiagnosticState.Pass, "An internal Wi-Fi controller is installed.", ["Intel(R) Wi-Fi 6 AX201"]));
+        var laptop = Samples.Laptop(Samples.Section("firmware", ("BIOS version", "1.20.0"), ("Secure Boot", "Disabled")));
+        var intake = JsonSerializer.SerializeToNode(UploadPayloadBuilder.Build(laptop, checks, Input))!["upload"]!["row"]!["intake"]!;
+
+        Assert.Equal("Yes", (string?)intake["soundCardPresent"]);
+        Assert.Equal("Yes", (string?)intake["wifiNetworkAdaptersDetected"]);
     }
 
     [Fact]
@@ -58,6 +72,14 @@ public class SheetsPayloadTests
         Assert.Equal("Yes", standard["Unit Passes"]);
         Assert.Equal("Yes", rows["project"]["Diagnostic Check"]);
         Assert.Equal("DELL 5490|i5-8th|16GB 512GB|WIN11 PRO", rows["amazonReturns"]["Model"]);
+    }
+
+    [Fact]
+    public void AmazonModelReadsTheTwelfthGenerationFromAFourDigitModelNumber()
+    {
+        var laptop = Samples.Laptop(Samples.Section("processor", ("Model", "12th Gen Intel(R) Core(TM) i5-1235U")));
+
+        Assert.Equal("DELL 5490|i5-12th|16GB 512GB|WIN11 PRO", PreparedSheetRowsBuilder.Build(laptop, Samples.Checks(), Input)["amazonReturns"]["Model"]);
     }
 
     [Theory]

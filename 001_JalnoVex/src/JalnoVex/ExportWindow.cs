@@ -57,7 +57,8 @@ internal sealed class ExportWindow : Window
         // Any input that feeds the preflight fingerprint revokes an earlier preflight.
         lot.SelectionChanged += (_, _) => InvalidatePreflight();
         category.SelectionChanged += (_, _) => InvalidatePreflight();
-        assetTag.TextChanged += (_, _) => InvalidatePreflight();
+        // The asset tag is also part of the duplicate check, so an edit requires a new one.
+        assetTag.TextChanged += (_, _) => { InvalidatePreflight(); duplicateChecked = false; };
 
         var sheetsSection = Section(root, "vC Sheets Upload");
         // EMP ID is prefilled only when the trimmed login is letters, digits, underscore or
@@ -292,7 +293,7 @@ internal sealed class ExportWindow : Window
     private async Task UploadAsync()
     {
         // Upload requires a duplicate check against the currently selected project. Project, EMP
-        // ID or visibility changes reset that check.
+        // ID, asset tag or visibility changes reset that check.
         if (busy || !gateway.IsSignedIn || project.SelectedItem is not string selectedProject || !duplicateChecked || selectedProject == "Load projects to choose...")
         { sheetStatus.Text = "Sign in, select the project, and complete Check Duplicate before uploading."; return; }
         // Pending or Running tests block the upload, so the overall result below is never computed
@@ -344,7 +345,11 @@ internal sealed class ExportWindow : Window
         var payload = new { schema_version = "adi.lordelio.recovery.windows.v1", generated_utc = DateTimeOffset.Now, testing_status = testRows.Any(x => x.Status == "Fail") ? "UNIT FAILS" : testRows.Any(x => x.Status == "Review") ? "REVIEW REQUIRED" : testRows.Any(x => x.Status is "Pending" or "Running") ? "TESTING INCOMPLETE" : "UNIT PASSES", inventory, diagnostics };
         // CamelCase only lowercases the first letter, so the snake_case top-level names stay as
         // written, while inventory and diagnostic members are camel-cased.
-        File.WriteAllText(dialog.FileName, JsonSerializer.Serialize(payload, new JsonSerializerOptions { WriteIndented = true, PropertyNamingPolicy = JsonNamingPolicy.CamelCase }));
-        sheetStatus.Text = "Local report saved: " + Path.GetFileName(dialog.FileName);
+        try
+        {
+            File.WriteAllText(dialog.FileName, JsonSerializer.Serialize(payload, new JsonSerializerOptions { WriteIndented = true, PropertyNamingPolicy = JsonNamingPolicy.CamelCase }));
+            sheetStatus.Text = "Local report saved: " + Path.GetFileName(dialog.FileName);
+        }
+        catch (Exception ex) { sheetStatus.Text = "Local report could not be saved: " + ex.Message; }
     }
 }

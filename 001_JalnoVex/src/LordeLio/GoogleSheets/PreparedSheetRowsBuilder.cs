@@ -318,7 +318,7 @@ public static partial class PreparedSheetRowsBuilder
         // Gen Intel(R) Core(TM) i7-1185G7 (3.00 GHz)" ends as "Intel Core i7-1185G7 @ 3.00GHz".
         if (ghz.Length > 0 && !summary.Contains('@'))
         {
-            summary += $" @ {double.Parse(ghz, CultureInfo.InvariantCulture):0.00}GHz";
+            summary += $" @ {double.Parse(ghz, CultureInfo.InvariantCulture).ToString("0.00", CultureInfo.InvariantCulture)}GHz";
         }
         return summary;
     }
@@ -360,7 +360,7 @@ public static partial class PreparedSheetRowsBuilder
             // Multiples of 1024 convert as binary and everything else as decimal. So 1000 and 1024
             // both print 1TB, 2048 prints 2TB, and a rounded 1500 prints 1.5TB.
             double terabytes = nominal >= 1024 && nominal % 1024 == 0 ? nominal / 1024 : nominal / 1000;
-            return $"{terabytes:0.#}TB";
+            return $"{terabytes.ToString("0.#", CultureInfo.InvariantCulture)}TB";
         }
         return $"{nominal:0}GB";
     }
@@ -463,10 +463,11 @@ public static partial class PreparedSheetRowsBuilder
         {
             return family;
         }
-        // A five-digit model number carries a two-digit generation and a four-digit one a single
-        // digit. So i5-10310U gives "i5-10th" and i5-8350U gives "i5-8th".
+        // A five-digit model number, or an i3/i5/i7/i9 four-digit one that starts with 1, carries a
+        // two-digit generation, and any other four-digit one a single digit. So i5-10310U gives
+        // "i5-10th", i5-1235U gives "i5-12th" and i5-8350U gives "i5-8th".
         int generation = int.Parse(
-            rawGeneration.Length >= 5 ? rawGeneration[..2] : rawGeneration[..1],
+            rawGeneration.Length >= 5 || family.Length > 0 && rawGeneration[0] == '1' ? rawGeneration[..2] : rawGeneration[..1],
             CultureInfo.InvariantCulture);
         // 11, 12 and 13 take "th" even though they end in 1, 2 or 3, so generation 11 prints
         // "11th".

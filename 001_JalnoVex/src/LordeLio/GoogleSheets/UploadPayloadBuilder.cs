@@ -34,8 +34,8 @@ public static class UploadPayloadBuilder
         // These are null when the check is absent, and the null-conditional uses below then fall
         // through to "Review".
         var camera = diagnostics.FirstOrDefault(item => item.Key == "camera");
-        var deviceManager = diagnostics.FirstOrDefault(item => item.Key == "device-manager");
-        var antivirus = diagnostics.FirstOrDefault(item => item.Key == "antivirus");
+        var wireless = diagnostics.FirstOrDefault(item => item.Key == "wireless-hardware");
+        var sound = diagnostics.FirstOrDefault(item => item.Key == "sound");
         // For example, "Camera: Pass, Antivirus: Warning". No diagnostics gives an empty string.
         var diagnosticsSummary = string.Join(", ", diagnostics.Select(item => $"{item.Title}: {item.State}"));
         var amazonIntake = input.EmpId.Equals("AMZN", StringComparison.OrdinalIgnoreCase);
@@ -202,13 +202,15 @@ public static class UploadPayloadBuilder
                     {
                         assetTag = input.AssetTag,
                         status = hasDriverIssue ? "No" : controllersPresent ? "Yes" : "Review",
-                        wifiNetworkAdaptersDetected = antivirus?.State == DiagnosticState.Warning ? "No" : antivirus?.State == DiagnosticState.Pass ? "Yes" : "Review",
-                        bluetoothDetected = deviceManager?.State == DiagnosticState.Warning ? "No" : deviceManager?.State == DiagnosticState.Pass ? "Yes" : "Review",
+                        wifiNetworkAdaptersDetected = wireless?.State == DiagnosticState.Warning ? "No" : wireless?.State == DiagnosticState.Pass ? "Yes" : "Review",
+                        // No diagnostic checks for Bluetooth, so it is left for review.
+                        bluetoothDetected = "Review",
                         checksCompleted = checksCompleted ? "Yes" : "No",
                         cameraLaunchReviewed = hasCamera ? "Yes" : "No",
                         touchscreenDetected = touchscreenPresent ? "Yes" : "No",
                         speakerLanguageOptions = "US English",
-                        soundCardPresent = secureBoot.Equals("Enabled", StringComparison.OrdinalIgnoreCase) ? "Yes" : "No",
+                        // The speaker check lists every audio output it found.
+                        soundCardPresent = sound?.Devices is { Count: > 0 } ? "Yes" : "No",
                         audioDevicesDetected = hasDriverIssue ? "No" : controllersPresent ? "Yes" : string.Empty,
                         techNotes = string.Join(" ", new[]
                         {
