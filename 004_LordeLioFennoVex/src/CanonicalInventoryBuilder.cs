@@ -560,14 +560,13 @@ public static partial class CanonicalInventoryBuilder
         string backlight = FirstValue(firmware, "Keyboard backlight", "Keyboard Backlight");
         if (!Missing(backlight))
         {
-            // The positive words are tested first, so they win when a value contains both kinds.
-            if (backlight.Contains("Yes", StringComparison.OrdinalIgnoreCase)
-                || backlight.Contains("Present", StringComparison.OrdinalIgnoreCase))
+            // Whole words only, so "Unknown" is neither kind. The positive words are tested first,
+            // unless "not" comes just before them, so "Not present" is absent.
+            if (Regex.IsMatch(backlight, "(?<!\\bnot\\s+)\\b(?:Yes|Present)\\b", RegexOptions.IgnoreCase))
             {
                 result["keyboard_backlight"] = new Dictionary<string, object?> { ["present"] = true };
             }
-            else if (backlight.Contains("No", StringComparison.OrdinalIgnoreCase)
-                     || backlight.Contains("Absent", StringComparison.OrdinalIgnoreCase))
+            else if (Regex.IsMatch(backlight, "\\b(?:No|Not|Absent)\\b", RegexOptions.IgnoreCase))
             {
                 result["keyboard_backlight"] = new Dictionary<string, object?>
                 {

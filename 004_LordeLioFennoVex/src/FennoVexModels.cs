@@ -33,8 +33,8 @@ public sealed record SolderioResolveResponse(
     /// <summary>
     /// Never null. Non-empty Matches win, then non-empty Candidates, then the single Unit wrapped
     /// as one match, else an empty list. An empty Matches list falls through to Candidates.
-    /// JsonIgnore keeps this derived view out of the JSON. The wrapped lot reuses its id as text,
-    /// so lot_id 42 becomes "42".
+    /// JsonIgnore keeps this derived view out of the JSON. The wrapped lot and assignment reuse
+    /// their ids as text, so lot_id 42 becomes "42".
     /// </summary>
     [JsonIgnore]
     public IReadOnlyList<SolderioUnitMatch> AllMatches =>
@@ -50,7 +50,7 @@ public sealed record SolderioResolveResponse(
                 "Existing unit",
                 System.Array.Empty<string>(),
                 Unit.LotId is { } lotId ? new SolderioUnitLot(lotId, lotId.ToString()) : null,
-                null,
+                Unit.AssignedToUserId is { } userId ? new SolderioUnitAssignment(userId, userId.ToString(), null) : null,
                 null)
         ];
 }

@@ -61,6 +61,16 @@ public class CanonicalInventoryBuilderTests
     }
 
     [Fact]
+    public void KeyboardBacklightReadsNotPresentAsAbsent()
+    {
+        var laptop = Samples.Laptop(Samples.Section("firmware", ("Keyboard backlight", "Not present")));
+        var backlight = JsonSerializer.SerializeToNode(CanonicalInventoryBuilder.Build(laptop, Samples.Checks(), false))!["power"]!["keyboard_backlight"]!;
+
+        Assert.Null(backlight["present"]);
+        Assert.Equal("confirmed_absent", (string?)backlight["state"]);
+    }
+
+    [Fact]
     public void CommitSendsTheCategoryForANewUnitAndTheUnitIdForAnExistingOne()
     {
         var submission = Guid.NewGuid();

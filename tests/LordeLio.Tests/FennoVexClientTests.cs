@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Headers;
+using System.Text.Json;
 using LordeLio.FennoVex;
 
 namespace LordeLio.Tests;
@@ -115,6 +116,15 @@ public class FennoVexClientTests(GatewayFixture gateway)
         var unknownLot = await client.ResolveUnitAsync(Request() with { LotId = 999 });
         Assert.False(unknownLot.CreationPolicy!.CreationAllowed);
         Assert.False(unknownLot.Preflight!.CanProceed);
+    }
+
+    [Fact]
+    public void ASingleResolvedUnitKeepsItsAssignment()
+    {
+        var reply = JsonSerializer.Deserialize<SolderioResolveResponse>(
+            """{"status":"MATCHED","match_count":1,"unit":{"unit_id":9,"asset_tag":"A-9","lot_id":42,"assigned_to_user_id":7}}""")!;
+
+        Assert.Equal("Existing unit | Asset A-9 | Lot 42 | Assigned to 7", reply.AllMatches.Single().DisplayText);
     }
 
     [Fact]
