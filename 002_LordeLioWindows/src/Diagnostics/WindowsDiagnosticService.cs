@@ -315,8 +315,8 @@ public sealed partial class WindowsDiagnosticService : IDiagnosticService
     }
 
     /// <summary>
-    /// True only for a detection whose ActionSuccess is false and whose status is outside 2, 3, 4
-    /// and 103. A row with no ThreatStatusID reads as 0, so it counts as unresolved.
+    /// True only for a detection whose ActionSuccess is false and whose status is outside 2, 3 and
+    /// 4. A row with no ThreatStatusID reads as 0, so it counts as unresolved.
     /// </summary>
     private static bool HasUnresolvedDefenderThreats()
     {
@@ -335,7 +335,7 @@ public sealed partial class WindowsDiagnosticService : IDiagnosticService
                     }
 
                     uint status = UInt32(row, "ThreatStatusID");
-                    return status is not 2 and not 3 and not 4 and not 103;
+                    return status is not 2 and not 3 and not 4;
                 });
         }
         catch
@@ -652,11 +652,9 @@ public sealed partial class WindowsDiagnosticService : IDiagnosticService
                     }
 
                     string instanceId = $@"PCI\{vendor}\{device}";
-                    string friendlyName = Convert.ToString(
-                        deviceKey.GetValue("FriendlyName"),
-                        CultureInfo.InvariantCulture)
-                        ?? Convert.ToString(
-                            deviceKey.GetValue("DeviceDesc"), CultureInfo.InvariantCulture)
+                    // A missing FriendlyName falls back to DeviceDesc, then to a generic name.
+                    string friendlyName = deviceKey.GetValue("FriendlyName") as string
+                        ?? deviceKey.GetValue("DeviceDesc") as string
                         ?? "Wireless network controller";
                     string hardwareText = string.Join(
                         " ", ReadRegistryStrings(deviceKey, "HardwareID")
