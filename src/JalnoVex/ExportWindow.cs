@@ -12,7 +12,7 @@ namespace JalnoVex;
 
 internal sealed class ExportWindow : Window
 {
-    private sealed record LotChoice(LordeLio.FennoVex.SolderioLot Lot, string Path)
+    private sealed record LotChoice(SolderioLot Lot, string Path)
     {
         /// <summary>
         /// Display text for the lot combo box: the full parent path followed by the lot id.
@@ -26,7 +26,7 @@ internal sealed class ExportWindow : Window
     private readonly CheckBox showHidden = new() { Content = "Show Hidden Sheets" };
     private readonly TextBlock solderioStatus = StatusText(), sheetStatus = StatusText();
     private readonly Button preflightButton, commitButton, loadProjectsButton, duplicateButton, uploadButton;
-    private LordeLio.FennoVex.SolderioCreationOptions? options; private int? existingUnitId; private string? preflightKey; private bool busy, duplicateChecked;
+    private SolderioCreationOptions? options; private int? existingUnitId; private string? preflightKey; private bool busy, duplicateChecked;
     private readonly string serial, systemUuid, username;
 
     private static TextBlock StatusText() => new() { TextWrapping = TextWrapping.Wrap, FontSize = 12, Foreground = Brushes.SlateGray, Margin = new Thickness(0, 10, 0, 6) };
@@ -164,7 +164,7 @@ internal sealed class ExportWindow : Window
     /// also voids the preflight.
     /// </summary>
     private string CurrentPreflightKey() =>
-        $"{serial}|{(lot.SelectedItem as LotChoice)?.Lot.LotId}|{(category.SelectedItem as LordeLio.FennoVex.SolderioUnitCategory)?.ConfigValueId}|{assetTag.Text.Trim()}|{string.Join(",", testRows.Select(x => x.Id + ":" + x.Status))}";
+        $"{serial}|{(lot.SelectedItem as LotChoice)?.Lot.LotId}|{(category.SelectedItem as SolderioUnitCategory)?.ConfigValueId}|{assetTag.Text.Trim()}|{string.Join(",", testRows.Select(x => x.Id + ":" + x.Status))}";
     /// <summary>
     /// commitButton may still be unassigned if this runs before the constructor sets it.
     /// </summary>
@@ -185,7 +185,7 @@ internal sealed class ExportWindow : Window
             var payload = (Dictionary<string, object?>)CanonicalInventoryBuilder.Build(inventory, diagnostics, false);
             payload["lot_id"] = selected.Lot.LotId; payload["unit_serial_number"] = serial; payload["bios_serial_number"] = serial;
             if (!string.IsNullOrWhiteSpace(systemUuid)) payload["system_uuid"] = systemUuid;
-            if (category.SelectedItem is LordeLio.FennoVex.SolderioUnitCategory cat) payload["unit_category_config_value_id"] = cat.ConfigValueId;
+            if (category.SelectedItem is SolderioUnitCategory cat) payload["unit_category_config_value_id"] = cat.ConfigValueId;
             using var response = await gateway.PostAuthenticatedAsync("api/v1/units/resolve", payload);
             var text = await response.Content.ReadAsStringAsync();
             // Only the first 250 characters of the error body are shown.
@@ -205,7 +205,7 @@ internal sealed class ExportWindow : Window
             // New-unit creation needs every signal to agree: status NOT_FOUND, zero matches, no
             // unit id returned, creation_allowed true, and a category chosen. A missing field
             // counts as a refusal.
-            var approvedNew = status.Equals("NOT_FOUND", StringComparison.OrdinalIgnoreCase) && count == 0 && !existingUnitId.HasValue && allowed && category.SelectedItem is LordeLio.FennoVex.SolderioUnitCategory;
+            var approvedNew = status.Equals("NOT_FOUND", StringComparison.OrdinalIgnoreCase) && count == 0 && !existingUnitId.HasValue && allowed && category.SelectedItem is SolderioUnitCategory;
             // The key is stored only for an unambiguous outcome with no review flag. Otherwise
             // commitButton stays disabled.
             if (!review && (singleMatch || approvedNew)) preflightKey = CurrentPreflightKey();
@@ -231,7 +231,7 @@ internal sealed class ExportWindow : Window
         HttpResponseMessage? response = null;
         try
         {
-            var context = new SolderioCommitContext(existingUnitId, selected.Lot.LotId, (category.SelectedItem as LordeLio.FennoVex.SolderioUnitCategory)?.ConfigValueId, assetTag.Text.Trim(), serial, serial, systemUuid, false, existingUnitId is null ? "New unit" : "Existing unit", null);
+            var context = new SolderioCommitContext(existingUnitId, selected.Lot.LotId, (category.SelectedItem as SolderioUnitCategory)?.ConfigValueId, assetTag.Text.Trim(), serial, serial, systemUuid, false, existingUnitId is null ? "New unit" : "Existing unit", null);
             // A fresh Guid is generated on each commit attempt.
             var payload = CanonicalInventoryBuilder.BuildCommit(inventory, diagnostics, false, context, Guid.NewGuid());
             response = await gateway.PostAuthenticatedAsync("api/v1/units/commit", payload);
