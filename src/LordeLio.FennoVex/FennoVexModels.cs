@@ -40,7 +40,7 @@ public sealed record SolderioResolveResponse(
     public IReadOnlyList<SolderioUnitMatch> AllMatches =>
         Matches is { Count: > 0 } ? Matches :
         Candidates is { Count: > 0 } ? Candidates :
-        Unit is null ? (IReadOnlyList<SolderioUnitMatch>)System.Array.Empty<SolderioUnitMatch>() :
+        Unit is null ? [] :
         [
             new SolderioUnitMatch(
                 Unit.UnitId,
@@ -48,7 +48,7 @@ public sealed record SolderioResolveResponse(
                 Unit.UnitSerialNumber,
                 Unit.BiosSerialNumber,
                 "Existing unit",
-                System.Array.Empty<string>(),
+                Array.Empty<string>(),
                 Unit.LotId is { } lotId ? new SolderioUnitLot(lotId, lotId.ToString()) : null,
                 Unit.AssignedToUserId is { } userId ? new SolderioUnitAssignment(userId, userId.ToString(), null) : null,
                 null)

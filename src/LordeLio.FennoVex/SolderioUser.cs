@@ -1,7 +1,6 @@
 using System.Text.Json.Serialization;
 
 namespace LordeLio.FennoVex;
-#nullable enable
 
 public sealed record SolderioUser(
     [property: JsonPropertyName("user_id")] int UserId,
