@@ -107,7 +107,7 @@ public static class UploadPayloadBuilder
         return new
         {
             sourceUploadKind = "upload",
-            contractVersion = "lordelio.vc.sheet-row.v1",
+            contractVersion = PreparedSheetRowsBuilder.Schema,
             preparedRows,
             reportId,
             clientTimestamp = inventory.CollectedAt.ToString("O"),
